@@ -1,0 +1,10 @@
+namespace Microsoft.Skype.CallingApps.ServiceClients.PushService
+{
+    /// <summary>
+    /// Push failure reasons the caller can act on.
+    /// </summary>
+    public enum PushServiceErrorCode
+    {
+        PayloadTooLarge
+    }
+}

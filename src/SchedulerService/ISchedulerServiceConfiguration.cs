@@ -1,0 +1,17 @@
+namespace Microsoft.Skype.CallingApps.ServiceClients.SchedulerService
+{
+    using System;
+    using System.Diagnostics.CodeAnalysis;
+
+    /// <summary>
+    /// Configurable Options to configure the Scheduler Service
+    /// </summary>
+    [ExcludeFromCodeCoverage]
+    public interface ISchedulerServiceConfiguration
+    {
+        /// <summary>
+        /// Gets the service URI.
+        /// </summary>
+        Uri ServiceUri { get; }
+    }
+}
