@@ -921,9 +921,9 @@ namespace Microsoft.Skype.CallingApps.ServiceClients.ChatService
 
         private void ValidateConfiguration()
         {
-            ConfigurationValidation.ThrowOnNull(this.config.ServiceUri, nameof(this.config.ServiceUri));
-            ConfigurationValidation.ThrowOnNullOrEmpty(this.config.CheckHealthUriTemplate, nameof(this.config.CheckHealthUriTemplate));
-            ConfigurationValidation.ThrowOnNullOrEmpty(this.config.PartnerName, nameof(this.config.PartnerName));
+            ConfigurationValidation.ThrowOnNull<TConfiguration>(this.config.ServiceUri, nameof(this.config.ServiceUri));
+            ConfigurationValidation.ThrowOnNullOrEmpty<TConfiguration>(this.config.CheckHealthUriTemplate, nameof(this.config.CheckHealthUriTemplate));
+            ConfigurationValidation.ThrowOnNullOrEmpty<TConfiguration>(this.config.PartnerName, nameof(this.config.PartnerName));
         }
     }
 }

@@ -26,7 +26,7 @@ namespace Microsoft.Skype.CallingApps.ServiceClients.PptThumbnailService
                    IsHeaderContainsValue(response.Headers, "X-ErrorCode", "Service_Timeout");
         }
 
-        public (string Category, string Code) GetErrorDetails(HttpResponseMessage response)
+        public (string errorCategory, string errorCode) GetErrorDetails(HttpResponseMessage response)
         {
             return (GetHeaderValue(response.Headers, "X-ErrorCategory"), GetHeaderValue(response.Headers, "X-ErrorCode"));
         }

@@ -6,7 +6,6 @@ namespace Microsoft.Skype.CallingApps.ServiceClients.SchedulerService
     /// <summary>
     /// Configurable Options to configure the Scheduler Service
     /// </summary>
-    [ExcludeFromCodeCoverage]
     public interface ISchedulerServiceConfiguration
     {
         /// <summary>

@@ -33,7 +33,7 @@ namespace Microsoft.Skype.CallingApps.ServiceClients.Timer
             this.logger = logger;
             this.combinedCancellationTokenSource = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken);
             // The loop is started here and not awaited. Failures are logged rather than thrown.
-            this.MainLoop().ForgetAndLog(logger);
+            this.MainLoop().LogBackgroundTaskResult(logger);
         }
 
         /// <summary>

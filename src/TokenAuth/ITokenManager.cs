@@ -1,5 +1,6 @@
 using System.Threading.Tasks;
 using System.Threading;
+using Microsoft.Skype.CallingApps.ServiceClients.Healthcheck;
 
 namespace Microsoft.Skype.CallingApps.ServiceClients.TokenAuth
 {
@@ -14,6 +15,14 @@ namespace Microsoft.Skype.CallingApps.ServiceClients.TokenAuth
         /// <param name="cancellationToken">Cancellation Token.</param>
         /// <returns>Created or newest access tokens.</returns>
         Task<Token> Get(CancellationToken cancellationToken = default(CancellationToken));
+    }
+
+    /// <summary>
+    /// Interface for a token manager bound to one token provider configuration.
+    /// </summary>
+    /// <typeparam name="TTokenProviderConfiguration">Type of configurations for the token manager.</typeparam>
+    public interface ITokenManager<TTokenProviderConfiguration> : ITokenManager, IHealthCheckable
+    {
     }
 
     /// <summary>
