@@ -24,7 +24,7 @@ namespace Microsoft.Skype.CallingApps.ServiceClients.ChatService
     /// Class which contains methods for calling chat service APIs.
     /// </summary>
     /// <typeparam name="TTokenManager">Type of token manager to be used for authenitcation token generation.</typeparam>
-    public class ChatServiceClient<TTokenManager, TConfiguration> : IChatServiceClient<TConfiguration>
+    public class ChatServiceClient<TTokenManager, TConfiguration> : IChatServiceClient<TConfiguration>, IHealthCheckable
         where TTokenManager : ITokenManager
         where TConfiguration : IChatServiceConfiguration
     {

@@ -81,6 +81,12 @@ namespace ServiceClients.Tests
             }
 
             var response = this.script.Dequeue()(request);
+            if (response == null)
+            {
+                // A step that gives no answer hangs until the request is cancelled.
+                await Task.Delay(Timeout.Infinite, cancellationToken);
+            }
+
             response.RequestMessage = request;
             return response;
         }
