@@ -1,6 +1,6 @@
 // Stand-in for the remote services that the library's clients call: the token service, the chat service, the
 // recording pub-sub and runtime services, the options, push, slide thumbnail, scheduler, avatar, profile and middle-tier
-// services. It is not any of those services: one small ASP.NET Core app that keeps its state in memory, reads its
+// services, the storage service. It is not any of those services: one small ASP.NET Core app that keeps its state in memory, reads its
 // directory (clients, users, tenants, policies, meetings, push registrations) from data.json, and computes every
 // answer from the request and that state. Start it with:
 //   dotnet run --project stubs/ServiceStandIn -- --urls http://127.0.0.1:5080
@@ -671,6 +671,248 @@ app.MapGet("/mt/users/{mri}/profilepicture", (string mri, HttpRequest request) =
     return Results.Text(Convert.ToBase64String(picture), "text/plain");
 });
 
+// ---- storage service ----
+var storedObjects = new ConcurrentDictionary<string, StoredObject>();
+const string ExportTokenHeader = "X-Export-Token";
+
+StoredObject Owned(string id) => storedObjects.TryGetValue(id, out var stored) ? stored : null;
+bool StorageCaller(HttpRequest request) => Bearer(request) != null && request.Headers["X-Client-Version"].ToString().Contains('/');
+IResult StorageDenied() => Error(401, "Unauthorized", "A bearer token issued here and X-Client-Version are expected");
+
+JsonObject GenerationStatus(HttpRequest request, StoredObject stored, string view)
+{
+    var status = new JsonObject { ["status_location"] = $"{BaseUrl(request)}v1/objects/{Uri.EscapeDataString(stored.Id)}/views/{Uri.EscapeDataString(view)}/status" };
+    lock (stored)
+    {
+        if (stored.Expired)
+        {
+            status["content_state"] = "expired";
+            status["view_state"] = "none";
+        }
+        else if (stored.LastContent == null)
+        {
+            status["content_state"] = "no content";
+            status["view_state"] = "none";
+        }
+        else if (!stored.Views.TryGetValue(view, out var made))
+        {
+            // The first status call starts the view: a copy of the object's latest content.
+            stored.Views[view] = new Blob(stored.LastContent.Data.ToList(), stored.LastContent.MediaType);
+            status["content_state"] = "ready";
+            status["view_state"] = "in progress";
+        }
+        else
+        {
+            status["content_state"] = "ready";
+            status["view_state"] = "ready";
+            status["view_location"] = $"{BaseUrl(request)}dist/v1/objects/{Uri.EscapeDataString(stored.Id)}/views/{Uri.EscapeDataString(view)}";
+            status["view_length"] = made.Data.Count;
+            status["view_content_type"] = made.MediaType;
+        }
+    }
+
+    return status;
+}
+
+IResult Serve(StoredObject stored, Func<StoredObject, Blob> pick)
+{
+    lock (stored)
+    {
+        var blob = stored.Expired ? null : pick(stored);
+        return blob == null ? Error(404, "NotFound", "No such content") : Results.Bytes(blob.Data.ToArray(), blob.MediaType);
+    }
+}
+
+app.MapPost("/v1/objects", async (HttpRequest request) =>
+{
+    if (!StorageCaller(request))
+    {
+        return StorageDenied();
+    }
+
+    var body = (await JsonNode.ParseAsync(request.Body))?.AsObject();
+    if (string.IsNullOrEmpty((string)body?["type"]))
+    {
+        return Error(400, "BadRequest", "type is expected");
+    }
+
+    var stored = new StoredObject { Id = "0-" + NewToken().Substring(0, 16), Type = (string)body["type"], FileName = (string)body["filename"] };
+    stored.SetPermissions(body["permissions"] as JsonObject, replace: true);
+    storedObjects[stored.Id] = stored;
+    Console.WriteLine($"storage: created {stored.Id} ({stored.Type}, {stored.FileName})");
+    return Json(new JsonObject { ["id"] = stored.Id }, 201);
+});
+
+app.MapMethods("/v1/objects/{id}/permissions", new[] { "PUT", "POST" }, async (string id, HttpRequest request) =>
+{
+    if (!StorageCaller(request))
+    {
+        return StorageDenied();
+    }
+
+    var stored = Owned(id);
+    if (stored == null)
+    {
+        return Error(404, "NotFound", "No such object");
+    }
+
+    var body = (await JsonNode.ParseAsync(request.Body)) as JsonObject;
+    lock (stored)
+    {
+        stored.SetPermissions(body, replace: HttpMethods.IsPut(request.Method));
+        return Json(JsonNode.Parse(System.Text.Json.JsonSerializer.Serialize(stored.Permissions)));
+    }
+});
+
+app.MapPut("/v1/objects/{id}/content/{contentId}", async (string id, string contentId, HttpRequest request) =>
+{
+    if (!StorageCaller(request))
+    {
+        return StorageDenied();
+    }
+
+    var stored = Owned(id);
+    if (stored == null || stored.Expired)
+    {
+        return Error(404, "NotFound", "No such object");
+    }
+
+    using var buffer = new MemoryStream();
+    await request.Body.CopyToAsync(buffer);
+    var data = buffer.ToArray();
+    var range = Regex.Match(request.Headers.ContentRange.ToString(), @"^bytes (\d+)-(\d+)/(\*|\d+)$");
+    lock (stored)
+    {
+        var blob = stored.Contents.TryGetValue(contentId, out var existing) && range.Success ? existing : new Blob(new List<byte>(), null);
+        blob.MediaType = request.ContentType;
+        if (range.Success)
+        {
+            // A chunk starts where the content ends, or rewrites from an earlier position.
+            long start = long.Parse(range.Groups[1].Value), end = long.Parse(range.Groups[2].Value);
+            if (end - start + 1 != data.Length || start > blob.Data.Count)
+            {
+                return Error(416, "RangeNotSatisfiable", $"The content holds {blob.Data.Count} bytes");
+            }
+
+            blob.Data.RemoveRange((int)start, blob.Data.Count - (int)start);
+        }
+
+        blob.Data.AddRange(data);
+        stored.Contents[contentId] = blob;
+        stored.LastContent = blob;
+        stored.Views.Clear();
+        return Json(new JsonObject { ["length"] = blob.Data.Count }, 201);
+    }
+});
+
+app.MapGet("/v1/objects/{id}/status", (string id, HttpRequest request) =>
+{
+    var stored = Owned(id);
+    return !StorageCaller(request) ? StorageDenied() : stored == null ? Error(404, "NotFound", "No such object") : Json(GenerationStatus(request, stored, "original"));
+});
+
+app.MapGet("/v1/objects/{id}/views/{view}/status", (string id, string view, HttpRequest request) =>
+{
+    var stored = Owned(id);
+    return !StorageCaller(request) ? StorageDenied() : stored == null ? Error(404, "NotFound", "No such object") : Json(GenerationStatus(request, stored, view));
+});
+
+app.MapPost("/v1/objects/{id}/views/{view}/export", async (string id, string view, HttpRequest request) =>
+{
+    if (!StorageCaller(request))
+    {
+        return StorageDenied();
+    }
+
+    var stored = Owned(id);
+    if (stored == null)
+    {
+        return Error(404, "NotFound", "No such object");
+    }
+
+    var body = (await JsonNode.ParseAsync(request.Body))?.AsObject() ?? new JsonObject();
+    var status = GenerationStatus(request, stored, view);
+    var exporter = Valid(request.Headers[ExportTokenHeader].ToString());
+    JsonObject streams;
+    if (exporter == null || (string)status["view_state"] != "ready")
+    {
+        var (code, httpStatus, operation) = exporter == null ? ("ExportTokenMissing", "401", "authorize") : ("ViewNotReady", "409", "read_view");
+        streams = new JsonObject
+        {
+            ["error_code"] = code,
+            ["error_http_status"] = httpStatus,
+            ["error_report"] = new JsonArray(
+                new JsonObject { ["operation"] = operation, ["error_http_status"] = httpStatus, ["error_code"] = code, ["role"] = "exporter", ["source"] = "storage" },
+                new JsonObject { ["operation"] = "publish", ["error_http_status"] = "424", ["error_code"] = "DependencyFailed", ["role"] = "exporter", ["source"] = "storage" }),
+        };
+    }
+    else
+    {
+        var videoId = "video-" + Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes($"{id}/{view}/{body["aad_user_id"]}/{body["aad_tenant_id"]}"))).Substring(0, 12).ToLowerInvariant();
+        var thumbnails = $"{BaseUrl(request)}dist/v1/objects/{Uri.EscapeDataString(id)}/views/{Uri.EscapeDataString(view)}?thumbnail=";
+        streams = new JsonObject
+        {
+            ["video_id"] = videoId,
+            ["owner"] = (string)body["aad_user_id"],
+            ["tenant"] = (string)body["aad_tenant_id"],
+            ["thumbnail_extra_small"] = thumbnails + "xs",
+            ["thumbnail_small"] = thumbnails + "s",
+            ["thumbnail_medium"] = thumbnails + "m",
+            ["thumbnail_large"] = thumbnails + "l",
+        };
+        Console.WriteLine($"storage: exported {id}/{view} as {videoId}");
+    }
+
+    status["streams"] = streams;
+    return Json(status);
+});
+
+app.MapDelete("/v1/objects/{id}", (string id, HttpRequest request) =>
+    !StorageCaller(request) ? StorageDenied() : storedObjects.TryRemove(id, out _) ? Results.NoContent() : Error(404, "NotFound", "No such object"));
+
+app.MapPut("/v1/objects/{id}/expiration", async (string id, HttpRequest request) =>
+{
+    if (!StorageCaller(request))
+    {
+        return StorageDenied();
+    }
+
+    var stored = Owned(id);
+    var body = (await JsonNode.ParseAsync(request.Body))?.AsObject();
+    if (stored == null)
+    {
+        return Error(404, "NotFound", "No such object");
+    }
+
+    if (DateTime.TryParse((string)body?["expiration_time"], null, System.Globalization.DateTimeStyles.AdjustToUniversal, out var time))
+    {
+        stored.Expires = time;
+    }
+    else if (body?["expiration_period"] is JsonValue period && period.TryGetValue<long>(out var seconds))
+    {
+        stored.Expires = DateTime.UtcNow.AddSeconds(seconds);
+    }
+    else
+    {
+        return Error(400, "BadRequest", "expiration_time or expiration_period is expected");
+    }
+
+    return Json(new JsonObject { ["expiration_time"] = stored.Expires.Value.ToString("o") });
+});
+
+app.MapGet("/v1/objects/{id}/views/{view}", (string id, string view, HttpRequest request) =>
+{
+    var stored = Owned(id);
+    return !StorageCaller(request) ? StorageDenied() : stored == null ? Error(404, "NotFound", "No such object") : Serve(stored, s => s.Views.GetValueOrDefault(view));
+});
+
+// The public distribution addresses of content and views.
+app.MapGet("/dist/v1/objects/{id}/content/{contentId}", (string id, string contentId) =>
+    Owned(id) is StoredObject stored ? Serve(stored, s => s.Contents.GetValueOrDefault(contentId)) : Error(404, "NotFound", "No such object"));
+
+app.MapGet("/dist/v1/objects/{id}/views/{view}", (string id, string view) =>
+    Owned(id) is StoredObject stored ? Serve(stored, s => s.Views.GetValueOrDefault(view)) : Error(404, "NotFound", "No such object"));
+
 app.Run();
 
 // The password hash the user token client makes: MD5 of "name\nskyper\npassword", in Base64.
@@ -715,6 +957,47 @@ class ChatMessage
         if (body["amsreferences"] is JsonArray references)
         {
             this.Properties["amsreferences"] = references.DeepClone();
+        }
+    }
+}
+
+class Blob
+{
+    public Blob(List<byte> data, string mediaType)
+    {
+        this.Data = data;
+        this.MediaType = mediaType;
+    }
+
+    public List<byte> Data { get; }
+
+    public string MediaType { get; set; }
+}
+
+class StoredObject
+{
+    public string Id;
+    public string Type;
+    public string FileName;
+    public DateTime? Expires;
+    public Blob LastContent;
+    public Dictionary<string, SortedSet<string>> Permissions = new Dictionary<string, SortedSet<string>>();
+    public Dictionary<string, Blob> Contents = new Dictionary<string, Blob>();
+    public Dictionary<string, Blob> Views = new Dictionary<string, Blob>();
+
+    public bool Expired => this.Expires.HasValue && this.Expires.Value <= DateTime.UtcNow;
+
+    public void SetPermissions(JsonObject permissions, bool replace)
+    {
+        if (replace)
+        {
+            this.Permissions.Clear();
+        }
+
+        foreach (var user in permissions ?? new JsonObject())
+        {
+            var granted = this.Permissions.TryGetValue(user.Key, out var existing) ? existing : this.Permissions[user.Key] = new SortedSet<string>();
+            granted.UnionWith(user.Value.AsArray().Select(p => (string)p));
         }
     }
 }
