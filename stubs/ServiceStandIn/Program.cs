@@ -1,8 +1,8 @@
 // Stand-in for the remote services that the library's clients call: the token service, the chat service, the
-// recording pub-sub and runtime services, the options, push, slide thumbnail, scheduler, avatar, profile and middle-tier
-// services, the storage service. It is not any of those services: one small ASP.NET Core app that keeps its state in memory, reads its
-// directory (clients, users, tenants, policies, meetings, push registrations) from data.json, and computes every
-// answer from the request and that state. Start it with:
+// recording pub-sub and runtime services, the options, push, slide thumbnail, scheduler, avatar, profile, middle-tier,
+// storage and bot chat services. It is not any of those services: one small ASP.NET Core app that keeps its state in
+// memory, reads its directory (clients, users, tenants, policies, meetings, push registrations) from data.json, and
+// computes every answer from the request and that state. Start it with:
 //   dotnet run --project stubs/ServiceStandIn -- --urls http://127.0.0.1:5080
 using System.Collections.Concurrent;
 using System.Drawing;
@@ -912,6 +912,34 @@ app.MapGet("/dist/v1/objects/{id}/content/{contentId}", (string id, string conte
 
 app.MapGet("/dist/v1/objects/{id}/views/{view}", (string id, string view) =>
     Owned(id) is StoredObject stored ? Serve(stored, s => s.Views.GetValueOrDefault(view)) : Error(404, "NotFound", "No such object"));
+
+// ---- bot chat service ----
+var activities = new ConcurrentDictionary<string, List<JsonObject>>();
+app.MapPost("/v3/conversations/{threadId}/activities", async (string threadId, HttpRequest request) =>
+{
+    if (Bearer(request) == null)
+    {
+        return Error(401, "Unauthorized", "No valid bearer token");
+    }
+
+    var activity = (await JsonNode.ParseAsync(request.Body)) as JsonObject;
+    if (string.IsNullOrEmpty((string)activity?["type"]))
+    {
+        return Error(400, "BadRequest", "An activity with a type is expected");
+    }
+
+    var thread = activities.GetOrAdd(threadId, _ => new List<JsonObject>());
+    string id;
+    lock (thread)
+    {
+        id = $"{threadId}|{thread.Count + 1:D4}";
+        activity["id"] = id;
+        thread.Add(activity);
+    }
+
+    Console.WriteLine($"bot chat: {threadId} <- {activity.ToJsonString()}");
+    return Json(new JsonObject { ["id"] = id }, 201);
+});
 
 app.Run();
 
