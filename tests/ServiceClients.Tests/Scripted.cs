@@ -109,6 +109,34 @@ namespace ServiceClients.Tests
         public Task<Token> Get(CancellationToken cancellationToken = default) => Task.FromResult(new Token { AccessToken = this.accessToken });
     }
 
+    /// <summary>
+    /// Keeps what was logged, for tests that check a log line.
+    /// </summary>
+    public class RecordingLogger : ILogger
+    {
+        public List<(string level, string message, Exception exception)> Lines { get; } = new List<(string, string, Exception)>();
+
+        public void Verbose(string message) => this.Add("Verbose", message, null);
+
+        public void Info(string message) => this.Add("Info", message, null);
+
+        public void Warning(string message) => this.Add("Warning", message, null);
+
+        public void Warning(Exception exception, string message) => this.Add("Warning", message, exception);
+
+        public void Error(string message) => this.Add("Error", message, null);
+
+        public void Error(Exception exception, string message) => this.Add("Error", message, exception);
+
+        private void Add(string level, string message, Exception exception)
+        {
+            lock (this.Lines)
+            {
+                this.Lines.Add((level, message, exception));
+            }
+        }
+    }
+
     public static class Stand
     {
         public static readonly ILogger Logger = new StandardErrorLogger();
