@@ -76,12 +76,12 @@ namespace ServiceClients.Tests
             Assert.DoesNotContain("meet.test", scheduler);
             Assert.EndsWith("&keep=1", scheduler);
 
-            string thumbnail = Uri(PPTThumbnailServiceClient<FilterConfig>.GetPiiUriFilters(Obfuscator), "https://thumbs.test/document/export/thumbnail?url=https%3a%2f%2fcontoso.sharepoint.com%2fsites%2fdeck.pptx%3ftempauth%3dsecret&input=pptx");
+            string thumbnail = Uri(PPTThumbnailServiceClient<FilterConfig>.GetPiiUriFilters(Obfuscator), "https://thumbs.test/document/export/thumbnail?url=https%3a%2f%2ffiles.example.test%2fsites%2fdeck.pptx%3ftempauth%3dsecret&input=pptx");
             Assert.Contains(Hash("secret", ObfuscationTag.AccessToken), thumbnail);
             Assert.Contains(Hash("sites/deck.pptx", ObfuscationTag.DataObject), thumbnail);
-            Assert.Contains(Hash("contoso", ObfuscationTag.DataObject), thumbnail);
-            Assert.DoesNotContain("contoso", thumbnail);
-            Assert.Contains("sharepoint.com", thumbnail);
+            Assert.Contains(Hash("files.example.test", ObfuscationTag.DataObject), thumbnail);
+            Assert.DoesNotContain("example", thumbnail);
+            Assert.DoesNotContain("secret", thumbnail);
             Assert.EndsWith("&input=pptx", thumbnail);
         }
 
