@@ -235,7 +235,7 @@ namespace Microsoft.Skype.CallingApps.ServiceClients.AsyncStorage
 
         private static string ObjectPath(string objectId, params string[] segments)
         {
-            return string.Join("/", new[] { ObjectsPath, Uri.EscapeDataString(objectId) }.Concat(segments.Select((segment, index) => index % 2 == 1 ? Uri.EscapeDataString(segment) : segment)));
+            return ObjectsPath + "/" + string.Join("/", new[] { objectId }.Concat(segments).Select(Uri.EscapeDataString));
         }
 
         private static JObject ToJson(IEnumerable<UserPermissions> userPermissions)

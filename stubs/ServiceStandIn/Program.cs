@@ -541,7 +541,7 @@ async Task<IResult> Thumbnails(HttpResponse response, string url, int width, int
     {
         file = await downloader.GetByteArrayAsync(url);
     }
-    catch (Exception exception) when (exception is HttpRequestException || exception is TaskCanceledException || exception is UriFormatException || exception is ArgumentException || exception is InvalidOperationException)
+    catch (Exception exception)
     {
         return ThumbnailError(response, 502, "Transient", "DownloadFailed", true, exception.Message);
     }
