@@ -49,6 +49,7 @@ namespace Microsoft.Skype.CallingApps.ServiceClients
             {
                 if (await Task.WhenAny(task, tcs.Task).ConfigureAwait(false) == task)
                 {
+                    await task.ConfigureAwait(false);
                     return resultFunc();
                 }
 

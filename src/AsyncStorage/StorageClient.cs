@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Net;
@@ -148,7 +149,7 @@ namespace Microsoft.Skype.CallingApps.ServiceClients.AsyncStorage
 
         public async Task SetExpirationDate(string objectId, DateTime expirationTime, CancellationToken cancellationToken)
         {
-            var body = new JObject { ["expiration_time"] = expirationTime.ToUniversalTime().ToString("yyyy-MM-dd'T'HH:mm:ss'Z'") };
+            var body = new JObject { ["expiration_time"] = expirationTime.ToUniversalTime().ToString("yyyy-MM-dd'T'HH:mm:ss'Z'", CultureInfo.InvariantCulture) };
             await this.Send(HttpMethod.Put, ObjectPath(objectId, "expiration"), Json(body), nameof(this.SetExpirationDate), cancellationToken);
         }
 

@@ -806,7 +806,7 @@ namespace Microsoft.Skype.CallingApps.ServiceClients.ChatService
 
         private static string ObfuscateMessagesLink(JToken value, IObfuscator obfuscator)
         {
-            var link = value.Value<string>();
+            var link = value.Type == JTokenType.String ? value.Value<string>() : null;
             return link == null ?
                 value.ToString() :
                 ObfuscateChatUri(link, obfuscator, "conversations/");

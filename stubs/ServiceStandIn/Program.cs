@@ -842,8 +842,7 @@ app.MapPost("/v1/objects/{id}/views/{view}/export", async (string id, string vie
             ["error_code"] = code,
             ["error_http_status"] = httpStatus,
             ["error_report"] = new JsonArray(
-                new JsonObject { ["operation"] = operation, ["error_http_status"] = httpStatus, ["error_code"] = code, ["role"] = "exporter", ["source"] = "storage" },
-                new JsonObject { ["operation"] = "publish", ["error_http_status"] = "424", ["error_code"] = "DependencyFailed", ["role"] = "exporter", ["source"] = "storage" }),
+                new JsonObject { ["operation"] = operation, ["error_http_status"] = httpStatus, ["error_code"] = code, ["role"] = "exporter", ["source"] = "storage" }),
         };
     }
     else
@@ -853,8 +852,6 @@ app.MapPost("/v1/objects/{id}/views/{view}/export", async (string id, string vie
         streams = new JsonObject
         {
             ["video_id"] = videoId,
-            ["owner"] = (string)body["aad_user_id"],
-            ["tenant"] = (string)body["aad_tenant_id"],
             ["thumbnail_extra_small"] = thumbnails + "xs",
             ["thumbnail_small"] = thumbnails + "s",
             ["thumbnail_medium"] = thumbnails + "m",
@@ -884,7 +881,7 @@ app.MapPut("/v1/objects/{id}/expiration", async (string id, HttpRequest request)
         return Error(404, "NotFound", "No such object");
     }
 
-    if (DateTime.TryParse((string)body?["expiration_time"], null, System.Globalization.DateTimeStyles.AdjustToUniversal, out var time))
+    if (DateTime.TryParse((string)body?["expiration_time"], System.Globalization.CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.AdjustToUniversal, out var time))
     {
         stored.Expires = time;
     }

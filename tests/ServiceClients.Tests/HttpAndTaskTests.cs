@@ -141,6 +141,13 @@ namespace ServiceClients.Tests
         }
 
         [Fact]
+        public async Task WithCancellationThrowsTheFailedTasksOwnException()
+        {
+            await Assert.ThrowsAsync<InvalidOperationException>(() => Task.FromException(new InvalidOperationException()).WithCancellation(CancellationToken.None));
+            await Assert.ThrowsAsync<TimeoutException>(() => Task.FromException<int>(new TimeoutException()).WithCancellation(CancellationToken.None));
+        }
+
+        [Fact]
         public async Task ABackgroundTaskFailureOrCancellationIsLogged()
         {
             var logger = new RecordingLogger();

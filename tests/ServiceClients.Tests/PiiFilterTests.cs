@@ -138,6 +138,17 @@ namespace ServiceClients.Tests
             Assert.Equal("Dan", (string)middleTier["value"][1]["displayName"]);
         }
 
+        [Fact]
+        public void TeamsJsonBodyFiltersKeepAGetMessagesArrayAndMaskInsideIt()
+        {
+            var answer = Json(ChatServiceClient<FixedTokenManager, ChatServiceClientTests.ChatConfig>.GetTeamsPiiJsonBodyFilters(Obfuscator),
+                "{'messages':[{'imdisplayname':'Alice','content':'secret'},{'imdisplayname':'Bob','content':'hello'}],'_metadata':{'backwardLink':'x'}}");
+            var messages = Assert.IsType<JArray>(answer["messages"]);
+            Assert.Equal(2, messages.Count);
+            Assert.Equal((O("Alice", ObfuscationTag.ServiceIdentifiableIdentifier), O("secret", ObfuscationTag.CredentialData)), ((string)messages[0]["imdisplayname"], (string)messages[0]["content"]));
+            Assert.Equal(O("Bob", ObfuscationTag.ServiceIdentifiableIdentifier), (string)messages[1]["imdisplayname"]);
+        }
+
         public class FilterConfig : ISkypeConsumerAvatarConfig, ISkypeProfileServiceConfig, ITeamsMiddleTierConfig, IPPTThumbnailServiceConfig
         {
             public Uri AvatarImageServiceUri => null;
