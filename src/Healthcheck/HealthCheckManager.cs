@@ -120,7 +120,7 @@ namespace Microsoft.Skype.CallingApps.ServiceClients.Healthcheck
                     await checkable.EnsureHealthy(cancellationToken);
                     return new CheckResult(checkable, passed: true, attempts: attempts, exception: null);
                 }
-                catch (Exception e)
+                catch (Exception e) when (! (e is OperationCanceledException && cancellationToken.IsCancellationRequested))
                 {
                     error = e;
                 }

@@ -28,7 +28,8 @@ namespace Microsoft.Skype.CallingApps.ServiceClients.HttpClient
             {
                 if (response?.Headers.Location != null)
                 {
-                    request.RequestUri = response.Headers.Location;
+                    request.RequestUri = new Uri(request.RequestUri, response.Headers.Location);
+                    response.Dispose();
                 }
 
                 response = await base.SendAsync(request, cancellationToken);

@@ -1,5 +1,6 @@
 using System;
 using System.Net;
+using System.Threading;
 using System.Threading.Tasks;
 using Microsoft.Skype.CallingApps.ServiceClients.ChatService;
 using Microsoft.Skype.CallingApps.ServiceClients.Healthcheck;
@@ -52,6 +53,14 @@ namespace ServiceClients.Tests
             await manager.MarkSuccessful();
             await manager.EnsureHealthy();
             Assert.Equal(6, handler.Sent.Count);
+
+            var caller = new CancellationTokenSource();
+            handler.Then(_ => { caller.Cancel(); return null; }).Then(HttpStatusCode.OK);
+            clock.CurrentUtcTime += TimeSpan.FromMinutes(6);
+            await Assert.ThrowsAnyAsync<OperationCanceledException>(() => manager.EnsureHealthy(caller.Token));
+            Assert.Equal(7, handler.Sent.Count);
+            Assert.True(manager.IsExpired);
+            await manager.EnsureHealthy();
         }
     }
 }

@@ -14,14 +14,18 @@ namespace ServiceClients.Tests
         [Fact]
         public async Task RedirectsAreFollowedAndARedirectWithoutLocationFails()
         {
+            HttpResponseMessage relative = null;
             var handler = new ScriptedHandler()
                 .Then(HttpStatusCode.Found, headers: ("Location", "https://other.test/moved"))
+                .Then(_ => relative = new HttpResponseMessage(HttpStatusCode.Moved) { Content = new StringContent("moved"), Headers = { Location = new Uri("/here?q=1", UriKind.Relative) } })
                 .Then(HttpStatusCode.OK, "done")
                 .Then(HttpStatusCode.TemporaryRedirect);
             var client = handler.Factory<HttpClientFactoryTests>().GetClient();
 
             Assert.Equal("done", await client.GetStringAsync("https://first.test/start"));
             Assert.Equal("https://other.test/moved", handler.Sent[1].Uri.AbsoluteUri);
+            Assert.Equal("https://other.test/here?q=1", handler.Sent[2].Uri.AbsoluteUri);
+            await Assert.ThrowsAsync<ObjectDisposedException>(() => relative.Content.ReadAsStringAsync());
             await Assert.ThrowsAsync<HttpRequestException>(() => client.GetAsync("https://first.test/again"));
         }
 
