@@ -337,7 +337,11 @@ namespace Microsoft.Skype.CallingApps.ServiceClients.ChatService
             // 1 to 20 digits long. A new one is made per request, so an update does not reuse the
             // client id of the original send.
             byte[] randomBytes = new byte[8];
-            this.random.NextBytes(randomBytes);
+            lock (this.random)
+            {
+                this.random.NextBytes(randomBytes);
+            }
+
             return BitConverter.ToUInt64(randomBytes, 0).ToString();
         }
 

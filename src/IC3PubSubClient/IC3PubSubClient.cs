@@ -77,7 +77,7 @@ namespace Microsoft.Skype.CallingApps.ServiceClients.IC3PubSubClient
                 // The method holds no await, so this completes synchronously.
                 await AddCommonHeaders(request);
 
-                var response = await this.outgoingHttpOperationMeasurer.MeasureAsync(async () => await this.httpClient.SendAsync(request, cancellationToken), operationName: nameof(PublishRecordingEvent));
+                using var response = await this.outgoingHttpOperationMeasurer.MeasureAsync(async () => await this.httpClient.SendAsync(request, cancellationToken), operationName: nameof(PublishRecordingEvent));
                 await response.EnsureSuccessStatusCodeExtended();
             }
         }

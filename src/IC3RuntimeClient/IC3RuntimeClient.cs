@@ -79,7 +79,7 @@ namespace Microsoft.Skype.CallingApps.ServiceClients.IC3RuntimeClient
             var runtimeUri = new Uri(this.config.ServiceUri, new Uri(BatchUserDataUrl, UriKind.Relative));
             HttpResponseMessage response;
             // The content is disposed after the status check; the response body is read afterwards
-            // from the response, which is not disposed.
+            // from the response, which is disposed once it is parsed.
             using (var postContent = new StringContent(serializedBody, Encoding.UTF8, "application/json"))
             {
                 response = await
@@ -90,7 +90,10 @@ namespace Microsoft.Skype.CallingApps.ServiceClients.IC3RuntimeClient
             }
 
             // The body must be a JSON array; any other shape makes JArray.Parse throw.
-            userSettingsInJsonArray = JArray.Parse(await response.Content.ReadAsStringAsync().ConfigureAwait(continueOnCapturedContext: false));
+            using (response)
+            {
+                userSettingsInJsonArray = JArray.Parse(await response.Content.ReadAsStringAsync().ConfigureAwait(continueOnCapturedContext: false));
+            }
 
             // We are querying for only user. But in theory we can query for multiple users and get settings/policy for all of them.
             // But here, expecting only one element from call.

@@ -103,9 +103,7 @@ namespace Microsoft.Skype.CallingApps.ServiceClients.IC3RuntimeClient
         /// <returns>The response code return by the IC3 batch user data API request.</returns>
         public int GetResponseCode()
         {
-            // Throws NullReferenceException when the response had neither a user nor a status,
-            // because AdditionalData stays null.
-            if (this.AdditionalData.TryGetValue(Code, out JToken codeValue))
+            if (this.AdditionalData != null && this.AdditionalData.TryGetValue(Code, out JToken codeValue))
             {
                 // A code stored as null, from a status without "code", fails the conversion to
                 // int.
@@ -121,7 +119,7 @@ namespace Microsoft.Skype.CallingApps.ServiceClients.IC3RuntimeClient
         /// <returns>The response code reason by the IC3 batch user data API request.</returns>
         public string GetResponseReason()
         {
-            if (this.AdditionalData.TryGetValue(Reason, out JToken reasonValue))
+            if (this.AdditionalData != null && this.AdditionalData.TryGetValue(Reason, out JToken reasonValue))
             {
                 return reasonValue.ToObject<string>();
             }

@@ -103,8 +103,8 @@
                     // The body is read as the DTO type and mapped onto the public result types, so
                     // the service's wire model does not leak to callers.
                     var response = await result.Content.ReadAsAsync<NotificationResponse>(cancellationToken).ConfigureAwait(false);
-                    count = response.NotificationCount;
-                    if (response.Disposition != null)
+                    count = response?.NotificationCount ?? 0;
+                    if (response?.Disposition != null)
                     {
                         disposition = System.Linq.Enumerable.ToArray(System.Linq.Enumerable.Select(response.Disposition, (TransportResponse t) => new TransportResult { RegistrationId = t.RegistrationId, Path = t.Path, Message = t.Message, Delivered = t.Delivered }));
                     }

@@ -169,9 +169,8 @@
                 if (encryptedName != null)
                 {
                     var encryptedNameTrimmed = encryptedName.TrimEnd('/');
-                    // Replace swaps every occurrence of the name in the whole URI string, not just
-                    // in the path segment.
-                    uri = new Uri(uri.ToString().Replace(encryptedNameTrimmed, obfuscator.Obfuscate(encryptedNameTrimmed, ObfuscationTag.Pid)));
+                    // Only the segment after "avatars/" is swapped, not the same text in the host or the query.
+                    uri = new Uri(uri.ToString().Replace("/avatars/" + encryptedNameTrimmed, "/avatars/" + obfuscator.Obfuscate(encryptedNameTrimmed, ObfuscationTag.Pid)));
                 }
 
                 return uri.ToString();

@@ -30,7 +30,7 @@ namespace Microsoft.Skype.CallingApps.ServiceClients.TokenAuth
         {
             // Concurrent callers wait here, so only one request for a new token is in flight at a
             // time.
-            await semaphoreSlim.WaitAsync();
+            await semaphoreSlim.WaitAsync(cancellationToken);
             try
             {
                 if (!IsTokenExpired())

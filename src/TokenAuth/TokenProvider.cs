@@ -66,8 +66,8 @@ namespace Microsoft.Skype.CallingApps.ServiceClients.TokenAuth
 
             // Subclasses may rewrite the URI, for example to insert a tenant.
             var serviceUri = this.PrepareServiceUri();
-            var request = new HttpRequestMessage(HttpMethod.Post, serviceUri) { Content = new StringContent(scopeOrResource, Encoding.UTF8, "application/x-www-form-urlencoded") };
-            var response = await this.outgoingHttpOperationMeasurer.MeasureAsync(
+            using var request = new HttpRequestMessage(HttpMethod.Post, serviceUri) { Content = new StringContent(scopeOrResource, Encoding.UTF8, "application/x-www-form-urlencoded") };
+            using var response = await this.outgoingHttpOperationMeasurer.MeasureAsync(
                 async () => await this.httpClient.SendAsync(request, cancellationToken),
                 "RequestToken");
 
