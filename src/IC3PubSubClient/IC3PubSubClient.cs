@@ -116,7 +116,7 @@ namespace Microsoft.Skype.CallingApps.ServiceClients.IC3PubSubClient
                 MatchableSubstring = "$..ownerOID",
                 MatchEvaluator = (JToken jsonValue) =>
                 {
-                    return (JToken)obfuscator.Obfuscate(jsonValue, ObfuscationTag.SkypeUserId);
+                    return obfuscator.Obfuscate(jsonValue, ObfuscationTag.SkypeUserId);
                 },
             };
 
@@ -126,7 +126,7 @@ namespace Microsoft.Skype.CallingApps.ServiceClients.IC3PubSubClient
                 MatchableSubstring = "$..ownerTID",
                 MatchEvaluator = (JToken jsonValue) =>
                 {
-                    return (JToken)obfuscator.Obfuscate(jsonValue, ObfuscationTag.SkypeUserId);
+                    return obfuscator.Obfuscate(jsonValue, ObfuscationTag.SkypeUserId);
                 },
             };
         }

@@ -124,7 +124,7 @@ namespace Microsoft.Skype.CallingApps.ServiceClients.IC3RuntimeClient
                 MatchableSubstring = "$..mri",
                 MatchEvaluator = (JToken jsonValue) =>
                 {
-                    return (JToken)obfuscator.Obfuscate(jsonValue, ObfuscationTag.SkypeUserId);
+                    return obfuscator.Obfuscate(jsonValue, ObfuscationTag.SkypeUserId);
                 },
             };
 
@@ -132,7 +132,7 @@ namespace Microsoft.Skype.CallingApps.ServiceClients.IC3RuntimeClient
             yield return new JsonPiiFilter
             {
                 MatchableSubstring = "$..oid",
-                MatchEvaluator = (JToken jsonValue) => (JToken)obfuscator.Obfuscate(jsonValue, ObfuscationTag.SkypeUserId),
+                MatchEvaluator = (JToken jsonValue) => obfuscator.Obfuscate(jsonValue, ObfuscationTag.SkypeUserId),
             };
         }
     }

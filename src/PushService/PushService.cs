@@ -1,6 +1,7 @@
     namespace Microsoft.Skype.CallingApps.ServiceClients.PushService
     {
         using System;
+        using System.Linq;
         using System.Net.Http;
         using System.Net.Http.Headers;
         using System.Threading;
@@ -106,7 +107,7 @@
                     count = response?.NotificationCount ?? 0;
                     if (response?.Disposition != null)
                     {
-                        disposition = System.Linq.Enumerable.ToArray(System.Linq.Enumerable.Select(response.Disposition, (TransportResponse t) => new TransportResult { RegistrationId = t.RegistrationId, Path = t.Path, Message = t.Message, Delivered = t.Delivered }));
+                        disposition = response.Disposition.Select(t => new TransportResult { RegistrationId = t.RegistrationId, Path = t.Path, Message = t.Message, Delivered = t.Delivered }).ToArray();
                     }
 
                     this.logger.Verbose($"Posting a push to was successful. Notification count: {count}.");
@@ -131,9 +132,9 @@
                 // The limit applies to the Base64 text, not the raw JSON. A 46,500-byte UTF-8
                 // payload becomes 62,000 characters and passes; about 47,000 bytes or more goes
                 // over 62 * 1024 = 63,488 and is rejected before any request is sent.
-                if (payload.Length > PushService<TConfig>.MaxPayloadSize)
+                if (payload.Length > MaxPayloadSize)
                 {
-                    this.logger.Warning($"Generic payload size {payload.Length} is greater than the limit {PushService<TConfig>.MaxPayloadSize}");
+                    this.logger.Warning($"Generic payload size {payload.Length} is greater than the limit {MaxPayloadSize}");
                     throw new PushServiceException(
                         PushServiceErrors.PayloadTooLarge.Item1,
                         PushServiceErrors.PayloadTooLarge.Item2);

@@ -12,7 +12,7 @@ namespace Microsoft.Skype.CallingApps.ServiceClients.TokenAuth
     /// </summary>
     public class TokenLifetimeManager<TTokenProviderConfiguration> : ITokenLifetimeManager<TTokenProviderConfiguration>, IHealthCheckable where TTokenProviderConfiguration : ITokenProviderConfiguration<TTokenProviderConfiguration>
     {
-        private (Token, DateTime) tokenPair;
+        private (Token Token, DateTime IssuedAt) tokenPair;
         private readonly ITokenProvider<TTokenProviderConfiguration> tokenProvider;
         private readonly IClock clock;
         internal readonly TimeSpan ExpirationBuffer = TimeSpan.FromMinutes(1);
@@ -36,14 +36,14 @@ namespace Microsoft.Skype.CallingApps.ServiceClients.TokenAuth
                 if (!IsTokenExpired())
                 {
                     logger.Verbose($"Using cached token for configuration type: {typeof(TTokenProviderConfiguration).FullName}");
-                    return tokenPair.Item1;
+                    return tokenPair.Token;
                 }
 
                 var newToken = await this.tokenProvider.RequestNewToken(cancellationToken);
                 // A null result from the provider leaves no cached token, so the next call
                 // requests again.
                 tokenPair = (newToken ?? new Tuple<Token, DateTime>(null, default)).ToValueTuple();
-                return tokenPair.Item1;
+                return tokenPair.Token;
             }
             finally
             {
@@ -55,7 +55,7 @@ namespace Microsoft.Skype.CallingApps.ServiceClients.TokenAuth
         /// The token counts as expired once now is at or past issuedAt + ExpiresIn - 1 min. For
         /// example, issued at 10:00 with 3600 s, it is refreshed from 10:59 on.
         /// </summary>
-        private bool IsTokenExpired() => tokenPair.Item1 == null || clock.CurrentUtcTime >= tokenPair.Item2.Add(tokenPair.Item1.ExpiresIn) - ExpirationBuffer;
+        private bool IsTokenExpired() => tokenPair.Token == null || clock.CurrentUtcTime >= tokenPair.IssuedAt.Add(tokenPair.Token.ExpiresIn) - ExpirationBuffer;
 
         /// <summary>
         /// The health check succeeds only if a token can be obtained, from the cache or by a fresh
