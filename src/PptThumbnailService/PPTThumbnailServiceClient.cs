@@ -185,9 +185,7 @@ namespace Microsoft.Skype.CallingApps.ServiceClients.PptThumbnailService
         {
             HttpResponseMessage response = await SendRequestAsync(request, correlationId, cancellationToken);
 
-            Stream result = await ReadAsStreamAsync(response, correlationId);
-
-            return result;
+            return await ReadAsStreamAsync(response, correlationId);
         }
 
         private async Task<HttpResponseMessage> SendRequestAsync(

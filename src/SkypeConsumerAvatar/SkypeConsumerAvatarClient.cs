@@ -121,8 +121,7 @@
                         }, "GetUserAvatar");
 
                     await response.EnsureSuccessStatusCodeExtended();
-                    var avatarStream = await response.Content.ReadAsByteArrayAsync();
-                    return avatarStream;
+                    return await response.Content.ReadAsByteArrayAsync();
                 }
                 catch (TaskCanceledException tce)
                 {

@@ -59,7 +59,7 @@ namespace Microsoft.Skype.CallingApps.ServiceClients.SkypeProfileService
                 return null;
             }
 
-            string skypeName = $"{match.Groups["skypename"].Value}";
+            string skypeName = match.Groups["skypename"].Value;
 
             // Setting Path replaces any path in the configured base URI.
             var uriBuilder = new UriBuilder(this.config.SkypeProfileServiceUri)

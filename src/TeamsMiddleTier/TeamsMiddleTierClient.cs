@@ -47,23 +47,19 @@ namespace Microsoft.Skype.CallingApps.ServiceClients.TeamsMiddleTier
 
             // The path is a format string whose {0} receives the URL-encoded identity, so reserved
             // characters in the identity cannot add path segments.
-            string teamsAvatarPath = this.config.TeamsAvatarRetrievalPath;
             string encodedIdentity = HttpUtility.UrlEncode(identity);
-            var avatarUriString = string.Format(teamsAvatarPath, encodedIdentity);
-            var middleTierServiceUri = this.config.MiddleTierServiceUri;
+            var avatarUriString = string.Format(this.config.TeamsAvatarRetrievalPath, encodedIdentity);
             var relativeUri = new Uri(avatarUriString, UriKind.Relative);
             // Combining with a relative URI follows base-URI rules, so a base without a trailing
             // slash loses its last segment.
-            var absoluteUri = new Uri(middleTierServiceUri, relativeUri);
+            var absoluteUri = new Uri(this.config.MiddleTierServiceUri, relativeUri);
             var uriBuilder = new UriBuilder(absoluteUri);
-
-            var query = this.config.TeamsAvatarRetrievalQuery;
 
             var encodedDisplayName = HttpUtility.UrlEncode(displayName);
 
             // The query format takes the encoded display name as {0} and the PhotoSize enum name
             // as {1}.
-            uriBuilder.Query = string.Format(query, encodedDisplayName, photoSize);
+            uriBuilder.Query = string.Format(this.config.TeamsAvatarRetrievalQuery, encodedDisplayName, photoSize);
 
             var request = new HttpRequestMessage(HttpMethod.Get, uriBuilder.Uri);
             request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", accessToken);
