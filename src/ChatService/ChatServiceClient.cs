@@ -311,9 +311,9 @@ namespace Microsoft.Skype.CallingApps.ServiceClients.ChatService
             // The service nests the meeting details as a JSON string inside the message
             // properties, so they are parsed a second time into the Meeting model.
             var jToken = JToken.Parse(meeting.MeetingMessageProperties.MeetingJson);
-            var meetingDetailsJson = jToken.ToObject<DataModel.Meeting>();
+            var meetingDetails = jToken.ToObject<DataModel.Meeting>();
             this.logger.Verbose($"Successfully retrieved meeting message: {messageId}");
-            return meetingDetailsJson;
+            return meetingDetails;
         }
 
         private string CreateSerializedChatServiceData(NotificationData notificationData)

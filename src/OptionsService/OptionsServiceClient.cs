@@ -175,9 +175,9 @@ namespace Microsoft.Skype.CallingApps.ServiceClients.OptionsService
         {
             // Only objects inside arrays are walked; bare values directly in an array are left as
             // they are.
-            foreach (JToken jObject in jArray.Children())
+            foreach (JToken item in jArray.Children())
             {
-                if (jObject is JObject jsonObject)
+                if (item is JObject jsonObject)
                 {
                     foreach (var jObjectProperty in jsonObject.Properties())
                     {
@@ -231,14 +231,14 @@ namespace Microsoft.Skype.CallingApps.ServiceClients.OptionsService
 
         private StringContent CreateJsonContent(string optionKey, object optionValue)
         {
-            JObject setOptionRequestBodyGuideLine = new JObject();
+            JObject requestBody = new JObject();
             // FromObject serializes the value with default settings, so an object value becomes a
             // nested JSON object under optionKey.
             JToken requestBodyValue = JToken.FromObject(optionValue);
-            setOptionRequestBodyGuideLine.Add(optionKey, requestBodyValue);
+            requestBody.Add(optionKey, requestBodyValue);
 
             // Sent as {"<optionKey>": <value>} with an explicit JSON content type.
-            return new StringContent(setOptionRequestBodyGuideLine.ToString()) { Headers = { ContentType = new MediaTypeHeaderValue("application/json") } };
+            return new StringContent(requestBody.ToString()) { Headers = { ContentType = new MediaTypeHeaderValue("application/json") } };
         }
 
         /// <summary>

@@ -33,7 +33,7 @@ namespace Microsoft.Skype.CallingApps.ServiceClients.PptThumbnailService
                 var pptUri = new Uri(powerPointUrl);
                 // The tempauth token is masked first, before path and host replacements change the
                 // string.
-                ObfuscatedQueryValue(obfuscator, pptUri, "tempauth", ref obfuscatedPptUri);
+                ObfuscateQueryValue(obfuscator, pptUri, "tempauth", ref obfuscatedPptUri);
 
                 ObfuscateUriPath(obfuscator, pptUri, ref obfuscatedPptUri);
 
@@ -82,7 +82,7 @@ namespace Microsoft.Skype.CallingApps.ServiceClients.PptThumbnailService
             }
         }
 
-        private static void ObfuscatedQueryValue(IObfuscator obfuscator, Uri uri, string tempAuthQueryKey, ref string obfuscatedUri)
+        private static void ObfuscateQueryValue(IObfuscator obfuscator, Uri uri, string tempAuthQueryKey, ref string obfuscatedUri)
         {
             string value = HttpUtility.ParseQueryString(uri.Query).Get(tempAuthQueryKey);
             if (!string.IsNullOrEmpty(value))

@@ -240,7 +240,7 @@
                     (JoinUrlKey, queryValue => obfuscator.Obfuscate(queryValue, ObfuscationTag.Attribute)));
             }
 
-            private static string ObfuscateUri(Uri uri, ILogger logger, params (string key, Func<string, string> joinUrlObfuscatonRule)[] rules)
+            private static string ObfuscateUri(Uri uri, ILogger logger, params (string key, Func<string, string> obfuscationRule)[] rules)
             {
                 // Declared outside the try so that a failure after GetLeftPart still logs the path
                 // without its query rather than nothing.
@@ -254,7 +254,7 @@
 
                     uriBase = uri.GetLeftPart(UriPartial.Path);
                     var queryParams = uri.ParseQueryString();
-                    foreach (var (key, joinUrlObfuscationRule) in rules)
+                    foreach (var (key, obfuscationRule) in rules)
                     {
                         // Keys are matched case-insensitively. When the key is absent, sourceKey
                         // is null, Get returns the value stored under a null key, if any, and the
@@ -263,7 +263,7 @@
                         var value = queryParams.Get(sourceKey);
                         if (!string.IsNullOrWhiteSpace(value))
                         {
-                            value = joinUrlObfuscationRule.Invoke(value);
+                            value = obfuscationRule.Invoke(value);
                             queryParams.Set(sourceKey, value);
                         }
                     }

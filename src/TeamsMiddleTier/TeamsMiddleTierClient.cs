@@ -127,16 +127,16 @@ namespace Microsoft.Skype.CallingApps.ServiceClients.TeamsMiddleTier
                 // If "displayName=" is absent, IndexOf gives -1 and position becomes 11, so the
                 // check below falls back to the URI with only the id replaced.
                 int position = requestUri.ToString().IndexOf("displayName=", StringComparison.OrdinalIgnoreCase) + "displayName=".Length;
-                int position2 = requestUri.ToString().IndexOf("&size=", StringComparison.OrdinalIgnoreCase);
+                int sizePosition = requestUri.ToString().IndexOf("&size=", StringComparison.OrdinalIgnoreCase);
 
                 // The display name is taken only when "&size=" follows it, so the parameter order
                 // set by the avatar query matters.
-                if (position2 <= position)
+                if (sizePosition <= position)
                 {
                     return requestUri.ToString();
                 }
 
-                string displayName = requestUri.ToString().Substring(position, position2 - position);
+                string displayName = requestUri.ToString().Substring(position, sizePosition - position);
 
                 // Every occurrence of the display name text in the URI is replaced, including
                 // matches elsewhere in it.

@@ -29,10 +29,10 @@ namespace Microsoft.Skype.CallingApps.ServiceClients.TokenAuth
         {
             // A null or empty tenant falls back to "common". For example, a ServiceUri of
             // ".../{0}/token" becomes ".../common/token".
-            var prepareServiceUri = string.IsNullOrEmpty(this.tenantId)
-                                        ? TenantSpecificTokenProvider<TTokenProviderConfiguration>.CommonTenant
+            var tenant = string.IsNullOrEmpty(this.tenantId)
+                                        ? CommonTenant
                                         : this.tenantId;
-            return new Uri(string.Format(this.config.ServiceUri.ToString(), prepareServiceUri));
+            return new Uri(string.Format(this.config.ServiceUri.ToString(), tenant));
         }
     }
 }

@@ -53,20 +53,20 @@ namespace Microsoft.Skype.CallingApps.ServiceClients.TokenAuth
 
             // The request body is built only here. Validation guarantees that exactly one of Scope
             // and Resource is set, so it always includes the credentials.
-            var scopeOrResource = string.Empty;
+            var body = string.Empty;
             if (!string.IsNullOrEmpty(this.config.Scope))
             {
-                scopeOrResource = $"{content}&scope={HttpUtility.UrlEncode(this.config.Scope)}";
+                body = $"{content}&scope={HttpUtility.UrlEncode(this.config.Scope)}";
             }
 
             if (!string.IsNullOrEmpty(this.config.Resource))
             {
-                scopeOrResource = $"{content}&resource={HttpUtility.UrlEncode(this.config.Resource)}";
+                body = $"{content}&resource={HttpUtility.UrlEncode(this.config.Resource)}";
             }
 
             // Subclasses may rewrite the URI, for example to insert a tenant.
             var serviceUri = this.PrepareServiceUri();
-            using var request = new HttpRequestMessage(HttpMethod.Post, serviceUri) { Content = new StringContent(scopeOrResource, Encoding.UTF8, "application/x-www-form-urlencoded") };
+            using var request = new HttpRequestMessage(HttpMethod.Post, serviceUri) { Content = new StringContent(body, Encoding.UTF8, "application/x-www-form-urlencoded") };
             using var response = await this.outgoingHttpOperationMeasurer.MeasureAsync(
                 async () => await this.httpClient.SendAsync(request, cancellationToken),
                 "RequestToken");
